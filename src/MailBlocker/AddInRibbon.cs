@@ -1,0 +1,390 @@
+using System;
+using System.Linq;
+using System.Collections.Generic;
+using Microsoft.Office.Core;
+using Office = Microsoft.Office.Core;
+using LicenseapiAppspotCom.Apis.OnHoldApi.v1;
+using LicenseapiAppspotCom.Apis.OnHoldApi.v1.Data;
+
+using Microsoft.Win32;
+
+using Outlook = Microsoft.Office.Interop.Outlook;
+using System.Windows.Forms;
+using System.Runtime.InteropServices; 
+using System.Reflection;
+
+namespace MailBlocker
+{
+    [ComVisible(true)]
+    public class AddInRibbon : Office.IRibbonExtensibility
+    {
+        private string pressedKey = "com.memento.mailBlockedPressed";
+
+        private string errorMessage = "This message is currently on hold: you can't send it.";
+        private string titleMessage = "PelreMex AddIn - On Hold Message";
+
+        private Outlook.MailItem mailItem;
+
+        private string licenseKey = "auth";
+        private int licenseKeyFalse = 0;
+        private int licenseKeyTrue = 1;
+
+        private string trialKey = "tdate";
+        private double trialLenght = 61;
+
+        private string trialErrorMessage = "The trial is expired, purchase a license to continue using this addin.";
+
+        private static string productVersion = "1.00";
+        public static string productType = "ONHOLD";
+
+        private Office.IRibbonUI ribbon;
+
+        public AddInRibbon()
+        {
+        }
+
+        private void ItemSendEventHandler(ref bool Cancel)
+        {
+            if (!isProductActive(false))
+            {
+                return;
+            }
+
+            if (mailItem != null)
+            {
+                Microsoft.Office.Interop.Outlook.ItemProperties itemProps = mailItem.ItemProperties;
+                Microsoft.Office.Interop.Outlook.ItemProperty prop = itemProps[pressedKey];
+
+                if (Convert.ToBoolean(prop.Value) == true)
+                {
+                    MessageBox.Show(errorMessage, titleMessage, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    Cancel = true;
+                }
+            }
+        }
+
+
+
+        public System.Drawing.Bitmap getImages(Office.IRibbonControl control)
+        {
+            return Properties.Resources.BlockIcon;
+        }
+
+        public Office.RibbonControlSize getButtonSize(Office.IRibbonControl control)
+        {
+            return RibbonControlSize.RibbonControlSizeLarge;
+        }
+
+        private void ItemSendEventHandlerInline(ref bool Cancel)
+        {
+            if (!isProductActive(false))
+            {
+                return;
+            }
+                Outlook.Application application = new Outlook.Application();
+                Outlook.Explorer currentExplorer = null;
+		Microsoft.Office.Interop.Outlook.MailItem inlineResponse = null;
+
+		try
+		{
+			currentExplorer = application.ActiveExplorer();
+			inlineResponse = currentExplorer.GetType().InvokeMember("ActiveInlineResponse", BindingFlags.Instance | BindingFlags.Public | BindingFlags.GetProperty, null, currentExplorer, null) as Microsoft.Office.Interop.Outlook.MailItem;
+			if (inlineResponse == null) return;
+
+                        mailItem = inlineResponse;
+
+                        if (mailItem != null)
+                        {
+                            Microsoft.Office.Interop.Outlook.ItemProperties itemProps = mailItem.ItemProperties;
+                            Microsoft.Office.Interop.Outlook.ItemProperty prop = itemProps[pressedKey];
+
+                            if (Convert.ToBoolean(prop.Value) == true)
+                            {
+                                MessageBox.Show(errorMessage, titleMessage, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                Cancel = true;
+                            }
+                        }
+		}
+		catch (Exception) { }
+		finally
+		{
+			if (inlineResponse != null) Marshal.ReleaseComObject(inlineResponse);
+
+			if (currentExplorer != null) Marshal.ReleaseComObject(currentExplorer);
+		}
+        }
+
+        void MyExplorer_InlineResponse_Event(Object Item)
+        {
+            ribbon.Invalidate();
+        }
+
+        void MyExplorer_InlineResponseClose_Event()
+        {
+            ribbon.Invalidate();
+        }
+
+        public System.Drawing.Bitmap getLicenseImage(Office.IRibbonControl control)
+        {
+            return Properties.Resources.Lock_Base_3;
+        }
+
+        public System.Drawing.Bitmap getUpdateImage(Office.IRibbonControl control)
+        {
+            return Properties.Resources.Update_Base_2;
+        }
+
+        public bool enableControl(Office.IRibbonControl control)
+        {
+            bool isEnabled = !checkLicense();
+
+            return isEnabled;
+        }
+
+        public void onLicenseButton(Office.IRibbonControl control)
+        {
+            LicenseForm licenseForm = new LicenseForm();
+            licenseForm.ShowDialog();
+            ribbon.Invalidate();
+        }
+        public void onUpdateButton(Office.IRibbonControl control)
+        {
+            checkUpdateService();
+        }
+
+        public bool isProductActive(bool showError)
+        {
+
+            if (checkLicense())
+            {
+                return true;
+            }
+            if (checkTrial())
+            {
+                return true;
+            }
+
+            if (showError)
+            {
+                MessageBox.Show(trialErrorMessage, titleMessage, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+
+            return false;
+
+        }
+
+        public bool checkLicense()
+        {
+            RegistryKey parentKey = Registry.CurrentUser.OpenSubKey("Software", true);
+            RegistryKey myKey = Registry.CurrentUser.OpenSubKey("Software", true);
+
+            myKey = parentKey.OpenSubKey("PelreMex", true);
+
+            if (myKey == null)
+            {
+                parentKey.CreateSubKey("PelreMex");
+                parentKey = parentKey.OpenSubKey("PelreMex", true);
+
+                myKey = parentKey.OpenSubKey("PelreMex", true);
+            }
+            else
+            {
+                parentKey = parentKey.OpenSubKey("PelreMex", true);
+            }
+
+            myKey = parentKey.OpenSubKey("On Hold Mail", true);
+
+            if (myKey == null)
+            {
+                parentKey.CreateSubKey("On Hold Mail");
+                parentKey = parentKey.OpenSubKey("On Hold Mail", true);
+
+                parentKey.SetValue(licenseKey, licenseKeyFalse);
+            }
+            else
+            {
+                parentKey = parentKey.OpenSubKey("On Hold Mail", true);
+            }
+
+            int authValue = (int)parentKey.GetValue(licenseKey, licenseKeyFalse);
+            if (authValue == licenseKeyTrue)
+            {
+                return true;
+            }
+            else
+            {
+                return false;
+            }
+
+
+        }
+
+        public bool checkTrial()
+        {
+            getTrialStart();
+            if (getTrialDays() < 0)
+            {
+                return false;
+            }  
+            else
+            {
+                return true;
+            }
+        }
+
+        public double getTrialDays()
+        {
+            DateTime trialStart = getTrialStart();
+            return Math.Truncate((trialStart - DateTime.Now).TotalDays);
+        }
+
+        public DateTime getTrialStart()
+        {
+            RegistryKey parentKey = Registry.CurrentUser.OpenSubKey("Software", true);
+            RegistryKey myKey = Registry.CurrentUser.OpenSubKey("Software", true);
+
+            myKey = parentKey.OpenSubKey("PelreMex", true);
+
+            if (myKey == null)
+            {
+                parentKey.CreateSubKey("PelreMex");
+                parentKey = parentKey.OpenSubKey("PelreMex", true);
+
+                myKey = parentKey.OpenSubKey("PelreMex", true);
+            }
+            else
+            {
+                parentKey = parentKey.OpenSubKey("PelreMex", true);
+            }
+
+            myKey = parentKey.OpenSubKey("On Hold Mail", true);
+
+            if (myKey == null)
+            {
+                parentKey.CreateSubKey("On Hold Mail");
+                parentKey = parentKey.OpenSubKey("On Hold Mail", true);
+
+                parentKey.SetValue(trialKey, DateTime.Now);
+            }
+            else
+            {
+                parentKey = parentKey.OpenSubKey("On Hold Mail", true);
+
+                if(myKey.GetValue(trialKey) == null)
+                {
+                    myKey.SetValue(trialKey, DateTime.Now);
+                }
+
+            }
+
+            DateTime start = DateTime.Parse((string)parentKey.GetValue(trialKey));
+            start = start.AddDays(trialLenght);
+
+
+            return start;
+        }
+
+        private async void checkUpdateService()
+        {
+            var cts = new System.Threading.CancellationTokenSource();
+            Google.Apis.Services.BaseClientService.Initializer initializer = new Google.Apis.Services.BaseClientService.Initializer();
+            initializer.ApplicationName = "On Hold WS";
+
+            var myApiService = new OnHoldApiService(initializer);
+
+            try
+            {
+
+                StringListBean result = await myApiService.CheckUpdateVersion(productType).ExecuteAsync(cts.Token);
+                result.Data.ToString();
+                List<string> stringArray = result.Data.ToList();
+                if (stringArray.Count() != 0 && !stringArray.ElementAt(0).Equals(""))
+                {
+                    String myString = stringArray.ElementAt(0);
+                    String url = stringArray.ElementAt(1);
+
+                    myString = myString.Replace(".", "").Replace(",", "");
+                    String productVN = productVersion.Replace(".", "").Replace(",", "");
+
+                    int myUpdInt = Convert.ToInt32(myString);
+                    int productIntVn = Convert.ToInt32(productVN);
+                    if (myUpdInt > productIntVn)
+                    {
+                        DialogResult dia = MessageBox.Show("There is a new version available! Do you want to download it?", titleMessage, MessageBoxButtons.YesNo, MessageBoxIcon.Information);
+                        if (dia == DialogResult.Yes)
+                        {
+                            Uri downloadUri;
+                            if (Uri.TryCreate(url, UriKind.Absolute, out downloadUri)
+                                && (downloadUri.Scheme == Uri.UriSchemeHttps || downloadUri.Scheme == Uri.UriSchemeHttp))
+                            {
+                                System.Diagnostics.Process.Start(downloadUri.AbsoluteUri);
+                            }
+                            else
+                            {
+                                MessageBox.Show("The download link is not valid.", titleMessage, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            }
+                        }
+                    }else
+                    {
+                        MessageBox.Show("There is no update available at this moment.", titleMessage, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    }
+                }
+                else
+                {
+                    MessageBox.Show("There is no update available at this moment.", titleMessage, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                }
+            }
+            catch (Exception e)
+            {
+                MessageBox.Show("Error while checking for update:" + e.Message, titleMessage, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+           
+        }
+
+        #region IRibbonExtensibility Members
+
+        public string GetCustomUI(string ribbonID)
+        {
+            return GetResourceText("MailBlocker.AddInRibbon.xml");
+        }
+
+        #endregion
+
+        #region Ribbon Callbacks
+
+        public void Ribbon_Load(Office.IRibbonUI ribbonUI)
+        {
+            ribbon = ribbonUI;
+        }
+
+        #endregion
+
+        #region Helpers
+
+        private static string GetResourceText(string resourceName)
+        {
+            System.Reflection.Assembly asm = System.Reflection.Assembly.GetExecutingAssembly();
+            string[] resourceNames = asm.GetManifestResourceNames();
+            for (int i = 0; i < resourceNames.Length; ++i)
+            {
+
+
+                if (string.Compare(resourceName, resourceNames[i], StringComparison.OrdinalIgnoreCase) == 0)
+                {
+                    using (System.IO.StreamReader resourceReader = new System.IO.StreamReader(asm.GetManifestResourceStream(resourceNames[i])))
+                    {
+                        if (resourceReader != null)
+                        {
+                            return resourceReader.ReadToEnd();
+                        }
+                    }
+                }
+            }
+            return null;
+        }
+
+        #endregion
+    }
+
+
+}
