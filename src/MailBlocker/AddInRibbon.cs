@@ -38,6 +38,7 @@ namespace MailBlocker
         public static string productType = "ONHOLD";
 
         private Office.IRibbonUI ribbon;
+        private Outlook.Explorer explorer;
 
         public AddInRibbon()
         {
@@ -68,6 +69,51 @@ namespace MailBlocker
         public System.Drawing.Bitmap getImages(Office.IRibbonControl control)
         {
             return Properties.Resources.BlockIcon;
+        }
+
+        public void onBlockButton(Office.IRibbonControl control, bool pressed)
+        {
+            if (!isProductActive(true))
+            {
+                ribbon.InvalidateControl(control.Id);
+                return;
+            }
+
+            Outlook.MailItem mail = getMail(control);
+            if (mail == null)
+            {
+                return;
+            }
+
+            Outlook.ItemProperty prop = mail.ItemProperties[pressedKey];
+            if (prop == null)
+            {
+                prop = mail.ItemProperties.Add(pressedKey, Outlook.OlUserPropertyType.olYesNo);
+                if (control.Context is Outlook.Inspector)
+                {
+                    mailItem = mail;
+                    ((Outlook.ItemEvents_10_Event)mail).Send += ItemSendEventHandler;
+                }
+                else
+                {
+                    ((Outlook.ItemEvents_10_Event)mail).Send += ItemSendEventHandlerInline;
+                }
+            }
+            prop.Value = pressed;
+        }
+
+        public bool getPressed(Office.IRibbonControl control)
+        {
+            Outlook.MailItem mail = getMail(control);
+            Outlook.ItemProperty prop = mail == null ? null : mail.ItemProperties[pressedKey];
+            return prop != null && Convert.ToBoolean(prop.Value);
+        }
+
+        private Outlook.MailItem getMail(Office.IRibbonControl control)
+        {
+            Outlook.Inspector inspector = control.Context as Outlook.Inspector;
+            Outlook.Explorer currentExplorer = control.Context as Outlook.Explorer;
+            return (inspector != null ? inspector.CurrentItem : currentExplorer?.ActiveInlineResponse) as Outlook.MailItem;
         }
 
         public Office.RibbonControlSize getButtonSize(Office.IRibbonControl control)
@@ -355,6 +401,9 @@ namespace MailBlocker
         public void Ribbon_Load(Office.IRibbonUI ribbonUI)
         {
             ribbon = ribbonUI;
+            explorer = new Outlook.Application().ActiveExplorer();
+            explorer.InlineResponse += MyExplorer_InlineResponse_Event;
+            explorer.InlineResponseClose += MyExplorer_InlineResponseClose_Event;
         }
 
         #endregion
