@@ -87,7 +87,7 @@ public class OutlookWindow : Form, IRibbonUI, IRibbonControl
                 Appearance = Appearance.Button,
                 AutoCheck = element.Name.LocalName == "toggleButton",
                 Text = (string)element.Attribute("label"),
-                TextAlign = ContentAlignment.BottomCenter,
+                TextImageRelation = TextImageRelation.ImageAboveText,
                 Image = (Image)Call(element, "getImage", this),
                 Size = new Size(110, Equals(Call(element, "getSize", this), RibbonControlSize.RibbonControlSizeLarge) ? 80 : 30),
                 Enabled = (bool?)Call(element, "getEnabled", this) ?? true,
