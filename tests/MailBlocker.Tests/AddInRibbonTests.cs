@@ -39,9 +39,9 @@ public class AddInRibbonTests : IRibbonUI, IRibbonControl
 
     public object Context { get; private set; }
 
-    public void Invalidate() => invalidated++;
+    void IRibbonUI.Invalidate() => invalidated++;
 
-    public void InvalidateControl(string ControlID) => invalidated++;
+    void IRibbonUI.InvalidateControl(string ControlID) => invalidated++;
 
     // Runs action, pumping messages until count message boxes are answered; other open forms go to onForm.
     private string Dialogs(DialogResult answer, int count, Action action, Action<Form> onForm = null)
