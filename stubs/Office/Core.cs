@@ -22,7 +22,6 @@ namespace Microsoft.Office.Core
 
     public enum RibbonControlSize
     {
-        RibbonControlSizeRegular = 0,
         RibbonControlSizeLarge = 1
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for Outlook: one window that loads the add-in, builds its ribbon group from GetCustomUI through the
-// callbacks that the XML names, and lets a mail be written in an Inspector or as an inline reply and sent.
+// Stand-in for Outlook: one window that builds the add-in's ribbon from GetCustomUI and the callbacks it names,
+// and lets a mail be written in an Inspector or as an inline reply and sent.
 using System;
 using System.Drawing;
 using System.Linq;
@@ -87,7 +87,6 @@ public class OutlookWindow : Form, IRibbonUI, IRibbonControl
                 Appearance = Appearance.Button,
                 AutoCheck = element.Name.LocalName == "toggleButton",
                 Text = (string)element.Attribute("label"),
-                TextImageRelation = TextImageRelation.ImageAboveText,
                 Image = (Image)Call(element, "getImage", this),
                 Size = new Size(110, Equals(Call(element, "getSize", this), RibbonControlSize.RibbonControlSizeLarge) ? 80 : 30),
                 Enabled = (bool?)Call(element, "getEnabled", this) ?? true,

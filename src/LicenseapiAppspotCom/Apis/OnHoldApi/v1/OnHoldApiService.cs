@@ -26,10 +26,6 @@ namespace LicenseapiAppspotCom.Apis.OnHoldApi.v1
 
         public override string BasePath => "_ah/api/onHoldApi/v1/";
 
-        public override string BatchUri => baseUri + "batch";
-
-        public override string BatchPath => "batch";
-
         public virtual OnHoldApiRequest<MyBean> CheckLicense(string productType, string licenseKey)
         {
             return new OnHoldApiRequest<MyBean>(this, "checkLicense", productType, licenseKey);
