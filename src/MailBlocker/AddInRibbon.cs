@@ -137,11 +137,9 @@ namespace MailBlocker
 			inlineResponse = currentExplorer.GetType().InvokeMember("ActiveInlineResponse", BindingFlags.Instance | BindingFlags.Public | BindingFlags.GetProperty, null, currentExplorer, null) as Microsoft.Office.Interop.Outlook.MailItem;
 			if (inlineResponse == null) return;
 
-                        mailItem = inlineResponse;
-
-                        if (mailItem != null)
+                        if (inlineResponse != null)
                         {
-                            Microsoft.Office.Interop.Outlook.ItemProperties itemProps = mailItem.ItemProperties;
+                            Microsoft.Office.Interop.Outlook.ItemProperties itemProps = inlineResponse.ItemProperties;
                             Microsoft.Office.Interop.Outlook.ItemProperty prop = itemProps[pressedKey];
 
                             if (Convert.ToBoolean(prop.Value) == true)
@@ -157,6 +155,8 @@ namespace MailBlocker
 			if (inlineResponse != null) Marshal.ReleaseComObject(inlineResponse);
 
 			if (currentExplorer != null) Marshal.ReleaseComObject(currentExplorer);
+
+			Marshal.ReleaseComObject(application);
 		}
         }
 

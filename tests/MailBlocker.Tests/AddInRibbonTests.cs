@@ -90,6 +90,12 @@ public class AddInRibbonTests : IRibbonUI, IRibbonControl
         Context = new Outlook.Inspector(mail);
         addIn.onBlockButton(this, true);
         Assert.True(addIn.getPressed(this));
+        Outlook.Explorer explorer = new Outlook.Application().ActiveExplorer();
+        explorer.ShowInlineResponse(new Outlook.MailItem());
+        Context = explorer;
+        addIn.onBlockButton(this, false);
+        ((Outlook.MailItem)explorer.ActiveInlineResponse).Send();
+        Context = new Outlook.Inspector(mail);
         Assert.StartsWith(Hold, Dialogs(DialogResult.OK, 1, mail.Send));
         Assert.False(mail.Sent);
         addIn.onBlockButton(this, false);
