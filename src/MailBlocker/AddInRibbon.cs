@@ -53,8 +53,8 @@ namespace MailBlocker
 
             if (mailItem != null)
             {
-                Microsoft.Office.Interop.Outlook.ItemProperties itemProps = mailItem.ItemProperties;
-                Microsoft.Office.Interop.Outlook.ItemProperty prop = itemProps[pressedKey];
+                Outlook.ItemProperties itemProps = mailItem.ItemProperties;
+                Outlook.ItemProperty prop = itemProps[pressedKey];
 
                 if (Convert.ToBoolean(prop.Value) == true)
                 {
@@ -129,18 +129,18 @@ namespace MailBlocker
             }
                 Outlook.Application application = new Outlook.Application();
                 Outlook.Explorer currentExplorer = null;
-		Microsoft.Office.Interop.Outlook.MailItem inlineResponse = null;
+		Outlook.MailItem inlineResponse = null;
 
 		try
 		{
 			currentExplorer = application.ActiveExplorer();
-			inlineResponse = currentExplorer.GetType().InvokeMember("ActiveInlineResponse", BindingFlags.Instance | BindingFlags.Public | BindingFlags.GetProperty, null, currentExplorer, null) as Microsoft.Office.Interop.Outlook.MailItem;
+			inlineResponse = currentExplorer.GetType().InvokeMember("ActiveInlineResponse", BindingFlags.Instance | BindingFlags.Public | BindingFlags.GetProperty, null, currentExplorer, null) as Outlook.MailItem;
 			if (inlineResponse == null) return;
 
                         if (inlineResponse != null)
                         {
-                            Microsoft.Office.Interop.Outlook.ItemProperties itemProps = inlineResponse.ItemProperties;
-                            Microsoft.Office.Interop.Outlook.ItemProperty prop = itemProps[pressedKey];
+                            Outlook.ItemProperties itemProps = inlineResponse.ItemProperties;
+                            Outlook.ItemProperty prop = itemProps[pressedKey];
 
                             if (Convert.ToBoolean(prop.Value) == true)
                             {
@@ -412,7 +412,7 @@ namespace MailBlocker
 
         private static string GetResourceText(string resourceName)
         {
-            System.Reflection.Assembly asm = System.Reflection.Assembly.GetExecutingAssembly();
+            Assembly asm = Assembly.GetExecutingAssembly();
             string[] resourceNames = asm.GetManifestResourceNames();
             for (int i = 0; i < resourceNames.Length; ++i)
             {
