@@ -56,7 +56,7 @@ namespace MailBlocker
                 Outlook.ItemProperties itemProps = mailItem.ItemProperties;
                 Outlook.ItemProperty prop = itemProps[pressedKey];
 
-                if (Convert.ToBoolean(prop.Value) == true)
+                if (Convert.ToBoolean(prop.Value))
                 {
                     MessageBox.Show(errorMessage, titleMessage, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     Cancel = true;
@@ -142,7 +142,7 @@ namespace MailBlocker
                             Outlook.ItemProperties itemProps = inlineResponse.ItemProperties;
                             Outlook.ItemProperty prop = itemProps[pressedKey];
 
-                            if (Convert.ToBoolean(prop.Value) == true)
+                            if (Convert.ToBoolean(prop.Value))
                             {
                                 MessageBox.Show(errorMessage, titleMessage, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 Cancel = true;
@@ -182,9 +182,7 @@ namespace MailBlocker
 
         public bool enableControl(Office.IRibbonControl control)
         {
-            bool isEnabled = !checkLicense();
-
-            return isEnabled;
+            return !checkLicense();
         }
 
         public void onLicenseButton(Office.IRibbonControl control)
