@@ -334,28 +334,28 @@ namespace MailBlocker
             Google.Apis.Services.BaseClientService.Initializer initializer = new Google.Apis.Services.BaseClientService.Initializer();
             initializer.ApplicationName = "On Hold WS";
 
-            var myApiService = new OnHoldApiService(initializer);
+            var apiService = new OnHoldApiService(initializer);
 
             try
             {
 
-                StringListBean result = await myApiService.CheckUpdateVersion(productType).ExecuteAsync(cts.Token);
+                StringListBean result = await apiService.CheckUpdateVersion(productType).ExecuteAsync(cts.Token);
                 result.Data.ToString();
-                List<string> stringArray = result.Data.ToList();
-                if (stringArray.Count() != 0 && !stringArray.ElementAt(0).Equals(""))
+                List<string> latestRelease = result.Data.ToList();
+                if (latestRelease.Count() != 0 && !latestRelease.ElementAt(0).Equals(""))
                 {
-                    String myString = stringArray.ElementAt(0);
-                    String url = stringArray.ElementAt(1);
+                    String latestVersion = latestRelease.ElementAt(0);
+                    String url = latestRelease.ElementAt(1);
 
-                    myString = myString.Replace(".", "").Replace(",", "");
-                    String productVN = productVersion.Replace(".", "").Replace(",", "");
+                    latestVersion = latestVersion.Replace(".", "").Replace(",", "");
+                    String currentVersion = productVersion.Replace(".", "").Replace(",", "");
 
-                    int myUpdInt = Convert.ToInt32(myString);
-                    int productIntVn = Convert.ToInt32(productVN);
-                    if (myUpdInt > productIntVn)
+                    int latestVersionNumber = Convert.ToInt32(latestVersion);
+                    int currentVersionNumber = Convert.ToInt32(currentVersion);
+                    if (latestVersionNumber > currentVersionNumber)
                     {
-                        DialogResult dia = MessageBox.Show("There is a new version available! Do you want to download it?", titleMessage, MessageBoxButtons.YesNo, MessageBoxIcon.Information);
-                        if (dia == DialogResult.Yes)
+                        DialogResult answer = MessageBox.Show("There is a new version available! Do you want to download it?", titleMessage, MessageBoxButtons.YesNo, MessageBoxIcon.Information);
+                        if (answer == DialogResult.Yes)
                         {
                             Uri downloadUri;
                             if (Uri.TryCreate(url, UriKind.Absolute, out downloadUri)
